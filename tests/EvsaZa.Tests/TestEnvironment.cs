@@ -2,6 +2,9 @@ using System.Runtime.CompilerServices;
 using Ozeki.Ext.EvsaZa;
 using Ozeki.Ext.EvsaZa.Core;
 
+// The engines share process-wide state (the settings file, Core.Log, the IPC pipe name): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvsaZa.Tests;
 
 /// <summary>Points every data folder at a temporary one before any test touches AppPaths.</summary>
