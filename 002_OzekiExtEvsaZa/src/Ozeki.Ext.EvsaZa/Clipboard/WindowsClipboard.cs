@@ -96,6 +96,7 @@ namespace Ozeki.Ext.EvsaZa.Clipboard
 
         private static bool OpenClipboardWithRetry()
         {
+            if (!OperatingSystem.IsWindows()) return false;
             for (int i = 0; i < 12; i++)
             {
                 if (OpenClipboard(IntPtr.Zero)) return true;
