@@ -27,15 +27,14 @@ public static class RelayClient
     /// <summary>Asks the relay for <paramref name="targetId"/> and returns once the relay has paired the two.</summary>
     public static async Task<PeerConnection> ConnectViewerAsync(string host, int port, string targetId, CancellationToken ct)
     {
-        var peer = await ConnectDirectAsync(host, port, ct).ConfigureAwait(false);
+        var peer = await ConnectWithHelloAsync(host, port, new HelloMessage
+        {
+            Role = PeerRole.Viewer,
+            TargetId = targetId,
+            Version = OzekiVersion.Text
+        }, ct).ConfigureAwait(false);
         try
         {
-            await peer.SendAsync(MessageType.Hello, new HelloMessage
-            {
-                Role = PeerRole.Viewer,
-                TargetId = targetId,
-                Version = OzekiVersion.Text
-            }, ct).ConfigureAwait(false);
             var reply = await peer.ReadAsync(ct).ConfigureAwait(false)
                 ?? throw new IOException("The relay closed the connection before pairing.");
             if (reply.Type == MessageType.Error) throw new InvalidOperationException(reply.As<ErrorMessage>().Message);
@@ -50,17 +49,15 @@ public static class RelayClient
     }
 
     /// <summary>Registers a host under <paramref name="id"/>; the relay answers only when a viewer pairs.</summary>
-    public static async Task<PeerConnection> ConnectHostAsync(string host, int port, string id, CancellationToken ct)
+    public static Task<PeerConnection> ConnectHostAsync(string host, int port, string id, CancellationToken ct)
+        => ConnectWithHelloAsync(host, port, new HelloMessage { Role = PeerRole.Host, Id = id, Version = OzekiVersion.Text }, ct);
+
+    private static async Task<PeerConnection> ConnectWithHelloAsync(string host, int port, HelloMessage hello, CancellationToken ct)
     {
         var peer = await ConnectDirectAsync(host, port, ct).ConfigureAwait(false);
         try
         {
-            await peer.SendAsync(MessageType.Hello, new HelloMessage
-            {
-                Role = PeerRole.Host,
-                Id = id,
-                Version = OzekiVersion.Text
-            }, ct).ConfigureAwait(false);
+            await peer.SendAsync(MessageType.Hello, hello, ct).ConfigureAwait(false);
             return peer;
         }
         catch
