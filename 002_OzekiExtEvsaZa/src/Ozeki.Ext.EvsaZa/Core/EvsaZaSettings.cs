@@ -64,7 +64,7 @@ public sealed class EvsaZaSettings
     /// <summary>Fills a missing identity and keeps the numbers in range.</summary>
     public void Normalize()
     {
-        if (string.IsNullOrWhiteSpace(Id) || !Id.All(char.IsDigit))
+        if (string.IsNullOrWhiteSpace(Id))
         {
             Id = string.Concat(Enumerable.Range(0, 9).Select(_ => (char)('0' + System.Security.Cryptography.RandomNumberGenerator.GetInt32(10))));
         }
