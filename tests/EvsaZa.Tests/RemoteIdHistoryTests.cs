@@ -18,6 +18,7 @@ public class RemoteIdHistoryTests
         Assert.Equal(50, history.Entries.Count);
         Assert.Equal("100000010", history.Entries[0].Id);
         Assert.Equal("pw-new", history.Entries[0].Password);
+        Assert.DoesNotContain("pw-new", File.ReadAllText(FilePath));
         Assert.Equal("100000054", history.Entries[1].Id);
         Assert.DoesNotContain(history.Entries, entry => entry.Id == "100000004");
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Ozeki.Ext.EvsaZa.Core;
@@ -107,6 +109,7 @@ internal sealed class RemoteIdHistory
                 }
 
                 entry.Id = digits;
+                entry.Password = UnprotectPassword(entry.Password);
                 Entries.Add(entry);
                 if (Entries.Count >= MaxEntries)
                 {
@@ -130,11 +133,48 @@ internal sealed class RemoteIdHistory
                 Directory.CreateDirectory(directory);
             }
 
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(Entries.ToList(), JsonOptions));
+            File.WriteAllText(_filePath, JsonSerializer.Serialize(Entries.Select(entry => new RemoteIdEntry
+            {
+                Id = entry.Id,
+                Password = ProtectPassword(entry.Password),
+                LastAccessUtc = entry.LastAccessUtc,
+            }).ToList(), JsonOptions));
         }
         catch
         {
             // Keep the app usable even if the history file cannot be written.
+        }
+    }
+
+    /// <summary>
+    /// Encrypts a password for this Windows user (DPAPI) before it is written to disk. Other systems
+    /// have no such store, so there the password is not written at all.
+    /// </summary>
+    internal static string ProtectPassword(string password)
+    {
+        if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(password))
+        {
+            return string.Empty;
+        }
+
+        return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+    }
+
+    /// <summary>Decrypts a saved password; a file written before passwords were encrypted holds it as text.</summary>
+    internal static string UnprotectPassword(string stored)
+    {
+        if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(stored))
+        {
+            return stored;
+        }
+
+        try
+        {
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser));
+        }
+        catch (Exception exception) when (exception is FormatException or CryptographicException)
+        {
+            return stored;
         }
     }
 }

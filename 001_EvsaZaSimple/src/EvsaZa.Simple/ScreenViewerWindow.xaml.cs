@@ -94,12 +94,13 @@ public partial class ScreenViewerWindow : Window
         return new Point(Math.Clamp(position.X / width, 0, 1), Math.Clamp(position.Y / height, 0, 1));
     }
 
-    /// <summary>The engine's button numbers: 0 left, 1 right, 2 middle.</summary>
+    /// <summary>The engine's button numbers: 0 left, 1 right, 2 middle; -1 for the side buttons, which it has none for.</summary>
     private static int ButtonNumber(MouseButton button) => button switch
     {
+        MouseButton.Left => 0,
         MouseButton.Right => 1,
         MouseButton.Middle => 2,
-        _ => 0,
+        _ => -1,
     };
 
     private void ScreenImage_MouseMove(object sender, MouseEventArgs e)
@@ -110,15 +111,23 @@ public partial class ScreenViewerWindow : Window
 
     private void ScreenImage_MouseDown(object sender, MouseButtonEventArgs e)
     {
+        int button = ButtonNumber(e.ChangedButton);
+        if (button < 0)
+            return;
+
         Point p = Normalized(e);
-        _engine.SendMouseButton(ButtonNumber(e.ChangedButton), true, p.X, p.Y);
+        _engine.SendMouseButton(button, true, p.X, p.Y);
         e.Handled = true;
     }
 
     private void ScreenImage_MouseUp(object sender, MouseButtonEventArgs e)
     {
+        int button = ButtonNumber(e.ChangedButton);
+        if (button < 0)
+            return;
+
         Point p = Normalized(e);
-        _engine.SendMouseButton(ButtonNumber(e.ChangedButton), false, p.X, p.Y);
+        _engine.SendMouseButton(button, false, p.X, p.Y);
         e.Handled = true;
     }
 

@@ -181,7 +181,7 @@ public partial class StartupWindow : Window
         engine.Settings.AllowRelayFallback = true;
         engine.Settings.EnableClipboard = true;
         engine.Settings.LastRemoteId = remoteId;
-        engine.Settings.LastRemotePassword = password;
+        engine.Settings.LastRemotePassword = RemoteIdHistory.ProtectPassword(password);
         engine.SaveSettings();
 
         _viewer = new ScreenViewerWindow(
@@ -363,7 +363,7 @@ public partial class StartupWindow : Window
     private void RestoreLastRemoteConnection()
     {
         string? lastId = _settings.LastRemoteId;
-        string? lastPassword = _settings.LastRemotePassword;
+        string? lastPassword = RemoteIdHistory.UnprotectPassword(_settings.LastRemotePassword ?? string.Empty);
 
         if (string.IsNullOrWhiteSpace(lastId) && _remoteIdHistory.Entries.Count > 0)
         {
