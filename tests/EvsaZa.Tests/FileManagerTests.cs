@@ -1,4 +1,6 @@
+using Ozeki.Ext.EvsaZa.Common;
 using Ozeki.Ext.EvsaZa.Core;
+using Ozeki.Ext.EvsaZa.FileTransfer;
 
 namespace EvsaZa.Tests;
 
@@ -44,5 +46,18 @@ public class FileManagerTests
             Assert.Contains("TRANSFER START", log);
             Assert.Contains("TRANSFER COMPLETE", log);
         }
+    }
+
+    [Fact]
+    public async Task ADownloadThatCannotBeWrittenLocallyFailsEvenWhenTheHostReportsSuccess()
+    {
+        await using var client = new FileTransferClient(new PeerConnection(new MemoryStream()));
+        var download = client.DownloadAsync("/remote/size-unknown.bin", "/dev/full");
+        client.HandleFrame(new ProtocolFrame(MessageType.FileResponse, JsonCodec.SerializeToBytes(new FileResponseMessage { TransferId = 1, Ok = true, Size = -1 })));
+        client.HandleFrame(new ProtocolFrame(MessageType.FileChunk, FrameCodec.PackFileChunk(1, 0, new byte[100_000])));
+        client.HandleFrame(new ProtocolFrame(MessageType.FileDone, JsonCodec.SerializeToBytes(new FileDoneMessage { TransferId = 1, Ok = true, BytesTransferred = 100_000 })));
+
+        var error = await Assert.ThrowsAsync<IOException>(() => download);
+        Assert.Contains("space", error.Message);
     }
 }

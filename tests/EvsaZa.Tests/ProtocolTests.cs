@@ -1,5 +1,10 @@
+using System.Buffers.Binary;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Ozeki.Ext.EvsaZa.Common;
 using Ozeki.Ext.EvsaZa.Core;
@@ -29,6 +34,40 @@ public class ProtocolTests
         Assert.Equal(new byte[] { 1, 2, 3 }, second.Payload);
         Assert.Null(await reader.ReadAsync(default));
         Assert.False(reader.IsConnected);
+
+        var huge = new PeerConnection(new MemoryStream(new byte[] { 0x40, 0, 0, 0, (byte)MessageType.Frame }));
+        await Assert.ThrowsAsync<InvalidDataException>(() => huge.ReadAsync(default));
+    }
+
+    [Fact]
+    public async Task TlsClientRefusesAHostWhoseCertificateChanged()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var key = RSA.Create(2048);
+        using var other = new CertificateRequest("CN=EvsaZa Host", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var served = Task.Run(async () =>
+        {
+            using (var first = await listener.AcceptTcpClientAsync())
+                await (await Tls.AcceptAsync(first, default)).DisposeAsync();
+            using var second = await listener.AcceptTcpClientAsync();
+            await using var ssl = new SslStream(second.GetStream());
+            await Record.ExceptionAsync(() => ssl.AuthenticateAsServerAsync(other)); // the client breaks it off
+        });
+
+        using (var client = new TcpClient())
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            await (await Tls.ConnectAsync(client, "127.0.0.1", default)).DisposeAsync();
+        }
+        using (var client = new TcpClient())
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            await Assert.ThrowsAsync<AuthenticationException>(() => Tls.ConnectAsync(client, "127.0.0.1", default));
+        }
+        await served;
     }
 
     [Fact]
@@ -87,6 +126,38 @@ public class ProtocolTests
         }
         catch (OperationCanceledException) { }
         catch (ObjectDisposedException) { }
+    }
+
+    [Fact]
+    public async Task UdpReliableStreamDeliversEachPacketOnceWhenItsReadBufferIsFull()
+    {
+        await using var stream = UdpReliableStream.CreateServer(5, new IPEndPoint(IPAddress.Loopback, 9), _ => { });
+        void Data(uint seq, int length)
+        {
+            var datagram = new byte[30 + length];
+            BinaryPrimitives.WriteUInt32BigEndian(datagram, 0x4F5A4B55u);
+            datagram[4] = 1;
+            datagram[5] = (byte)UdpPacketKind.Data;
+            BinaryPrimitives.WriteUInt64BigEndian(datagram.AsSpan(8), 5);
+            BinaryPrimitives.WriteUInt32BigEndian(datagram.AsSpan(16), seq);
+            BinaryPrimitives.WriteUInt16BigEndian(datagram.AsSpan(28), (ushort)length);
+            datagram.AsSpan(30).Fill((byte)seq);
+            stream.HandleDatagram(datagram);
+        }
+        // 16 MiB less 2048 bytes waits unread; packet 16384 arrives early, then 16383 leaves no room for it.
+        for (uint seq = 1; seq <= 16382; seq++) Data(seq, 1024);
+        Data(16384, 1024);
+        Data(16383, 1100);
+        var delivered = new byte[16382 * 1024 + 1100];
+        await stream.ReadExactlyAsync(delivered);
+        Assert.Equal(255, delivered[^1]);
+
+        // The sender, not yet acknowledged, sends both again: 16384 follows, 16383 is not repeated.
+        Data(16383, 1100);
+        Data(16384, 1024);
+        var next = new byte[1024];
+        await stream.ReadExactlyAsync(next);
+        Assert.All(next, b => Assert.Equal(0, b));
     }
 
     [Fact]

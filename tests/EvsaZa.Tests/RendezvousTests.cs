@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using Ozeki.Ext.EvsaZa;
 using Ozeki.Ext.EvsaZa.Core;
 using Rendezvous;
@@ -110,6 +112,20 @@ public class RendezvousTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => viewer.ConnectAsync("123456789", "any-password"));
         Assert.Equal("Host 123456789 is offline.", error.Message);
         Assert.False(viewer.IsConnected);
+    }
+
+    [Fact]
+    public async Task ARelayWhosePortWasTakenStartsOnALaterTry()
+    {
+        var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+        await using var engine = new EvsaZaEngine(new EvsaZaSettings { UseRendezvous = false });
+        Assert.Throws<SocketException>(() => engine.StartRelay(port, "127.0.0.1"));
+
+        taken.Stop();
+        engine.StartRelay(port, "127.0.0.1");
+        Assert.Equal(port, engine.Relay!.Port);
     }
 
     private static EvsaZaEngine StartRelay(out ConcurrentQueue<string> log)

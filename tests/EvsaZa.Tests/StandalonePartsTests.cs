@@ -69,6 +69,29 @@ public class StandalonePartsTests
     }
 
     [Fact]
+    public async Task WhiteboardSerializesAndRendersWhilePointsAreAdded()
+    {
+        var board = new WhiteboardModel();
+        var stroke = board.BeginStroke("#FF0000FF", 2);
+        for (var i = 0; i < 20_000; i++) board.AddPoint(stroke, i / 20_000f, 0.5f);
+        using var drawing = new CancellationTokenSource();
+        var pen = Task.Run(() => { for (var i = 0; i < 200_000 && !drawing.IsCancellationRequested; i++) board.AddPoint(stroke, 0.5f, 0.5f); });
+        try
+        {
+            for (var i = 0; i < 10; i++)
+            {
+                Assert.True(JsonConvert.DeserializeObject<List<WhiteboardStroke>>(System.Text.Encoding.UTF8.GetString(board.ToJson()))![0].Points.Count >= 20_000);
+                Assert.NotEmpty(board.RenderPng(20, 20, Color.White));
+            }
+        }
+        finally
+        {
+            drawing.Cancel();
+            await pen;
+        }
+    }
+
+    [Fact]
     public void StagingCopiesFilesAndFoldersRenamesADuplicateAndCleanupRemovesIt()
     {
         var source = NewFolder();
@@ -91,6 +114,7 @@ public class StandalonePartsTests
         var written = JsonConvert.DeserializeObject<ClipboardFileManifest>(File.ReadAllText(Path.Combine(root, "manifest.json")))!;
         Assert.Equal(new[] { false, false, true }, written.Items.Select(i => i.IsDirectory));
         Assert.Equal(5, written.Items[0].Size);
+        Assert.Equal(new[] { "notes.txt", "notes (1).txt", "docs" }, written.Items.Select(i => i.Name));
 
         ClipboardFileStager.Cleanup(manifest);
         Assert.False(Directory.Exists(root));
@@ -158,9 +182,16 @@ public class StandalonePartsTests
         var unhandled = await IpcChannel.SendAsync("status", pipeName: pipe);
         Assert.Equal((false, "No IPC handler is registered."), (unhandled!.Ok, unhandled.Error));
 
-        channel.RequestReceived += request => Task.FromResult(new IpcResponse { Ok = true, Payload = request.Command + ":" + request.Payload });
+        channel.RequestReceived += request => request.Command == "give-up"
+            ? throw new TaskCanceledException()
+            : Task.FromResult(new IpcResponse { Ok = true, Payload = request.Command + ":" + request.Payload });
         var answered = await IpcChannel.SendAsync("echo", "hello", pipe);
         Assert.Equal((true, "echo:hello"), (answered!.Ok, answered.Payload));
+
+        // A handler that gives up ends only its own request; the server goes on serving.
+        Assert.Null(await IpcChannel.SendAsync("give-up", pipeName: pipe));
+        var again = await IpcChannel.SendAsync("echo", "again", pipe);
+        Assert.Equal((true, "echo:again"), (again!.Ok, again.Payload));
     }
 
     private static string NewFolder()

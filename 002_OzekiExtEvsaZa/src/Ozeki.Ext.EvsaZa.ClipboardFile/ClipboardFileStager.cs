@@ -20,14 +20,14 @@ public static class ClipboardFileStager
                     var info = new FileInfo(full);
                     var target = UniqueTarget(root, info.Name);
                     File.Copy(full, target, overwrite: false);
-                    manifest.Items.Add(new ClipboardFileItem { Name = info.Name, Size = info.Length, SourcePath = full });
+                    manifest.Items.Add(new ClipboardFileItem { Name = Path.GetFileName(target), Size = info.Length, SourcePath = full });
                 }
                 else if (Directory.Exists(full))
                 {
                     var info = new DirectoryInfo(full);
                     var target = UniqueTarget(root, info.Name);
                     CopyDirectory(full, target);
-                    manifest.Items.Add(new ClipboardFileItem { Name = info.Name, IsDirectory = true, SourcePath = full });
+                    manifest.Items.Add(new ClipboardFileItem { Name = Path.GetFileName(target), IsDirectory = true, SourcePath = full });
                 }
             }
             catch (Exception ex)
@@ -49,7 +49,8 @@ public static class ClipboardFileStager
     private static string UniqueTarget(string root, string name)
     {
         var candidate = Path.Combine(root, name);
-        if (!File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
+        // The manifest itself is written under manifest.json.
+        if (!string.Equals(name, "manifest.json", StringComparison.OrdinalIgnoreCase) && !File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
         var stem = Path.GetFileNameWithoutExtension(name);
         var extension = Path.GetExtension(name);
         for (var i = 1; i < 1000; i++)

@@ -245,7 +245,7 @@ public sealed class FileTransferClient : IAsyncDisposable
             case MessageType.FileChunk:
             {
                 var (id, _, data) = FrameCodec.UnpackFileChunk(frame.Payload);
-                if (_downloads.TryGetValue(id, out var state))
+                if (_downloads.TryGetValue(id, out var state) && !state.Failed)
                 {
                     try
                     {
@@ -268,10 +268,8 @@ public sealed class FileTransferClient : IAsyncDisposable
                     {
                         state.Failed = true;
                         state.Error = exception.Message;
-                        if (_downloads.TryRemove(id, out var failed))
-                        {
-                            _ = failed.DisposeAsync();
-                        }
+                        // The state stays registered, so the done message is reported as the failure it is.
+                        _ = state.DisposeAsync();
                         Progress?.Invoke(new TransferProgress
                         {
                             TransferId = id,
@@ -291,7 +289,9 @@ public sealed class FileTransferClient : IAsyncDisposable
                 var done = frame.As<FileDoneMessage>();
                 if (_downloads.TryRemove(done.TransferId, out var state))
                 {
-                    try { state.Stream.Flush(); state.Stream.Dispose(); } catch { }
+                    try { state.Stream.Flush(); state.Stream.Dispose(); }
+                    catch (Exception exception) when (!state.Failed) { state.Failed = true; state.Error = exception.Message; }
+                    catch { }
                     Progress?.Invoke(new TransferProgress
                     {
                         TransferId = done.TransferId,

@@ -64,7 +64,7 @@ public sealed class IpcChannel : IDisposable
                 }
                 _server.Disconnect();
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }

@@ -121,6 +121,7 @@ namespace Ozeki.Ext.EvsaZa.Clipboard
         {
             _includeFiles = includeFiles;
             _lastText = WindowsClipboard.GetText();
+            if (includeFiles) _lastFiles = WindowsClipboard.GetFiles();
             _timer = new System.Threading.Timer(Poll, null, intervalMs, intervalMs);
         }
 

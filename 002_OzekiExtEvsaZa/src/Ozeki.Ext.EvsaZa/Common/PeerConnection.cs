@@ -12,6 +12,8 @@ namespace Ozeki.Ext.EvsaZa.Common;
 /// </summary>
 public sealed class PeerConnection : IAsyncDisposable
 {
+    /// <summary>The largest payload a frame may announce: far above a full-size screen frame or file chunk.</summary>
+    private const int MaxPayloadLength = 64 * 1024 * 1024;
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly SemaphoreSlim _readLock = new(1, 1);
     private volatile bool _closed;
@@ -74,7 +76,7 @@ public sealed class PeerConnection : IAsyncDisposable
             var header = new byte[5];
             if (!await ReadExactlyAsync(header, ct).ConfigureAwait(false)) return null;
             var length = BinaryPrimitives.ReadInt32BigEndian(header);
-            if (length < 0) throw new InvalidDataException($"Invalid frame length {length}.");
+            if (length < 0 || length > MaxPayloadLength) throw new InvalidDataException($"Invalid frame length {length}.");
             var payload = new byte[length];
             if (!await ReadExactlyAsync(payload, ct).ConfigureAwait(false)) return null;
             return new ProtocolFrame((MessageType)header[4], payload);

@@ -147,7 +147,7 @@ namespace Ozeki.Ext.EvsaZa.Common
                 AppendOrdered(payload);
                 while (_outOfOrder.Remove(++_recvNext, out var next))
                 {
-                    if (_queuedBytes + next.Length > MaxQueuedBytes) { _outOfOrder[_recvNext] = next; _recvNext--; break; }
+                    if (_queuedBytes + next.Length > MaxQueuedBytes) { _outOfOrder[_recvNext] = next; break; }
                     AppendOrdered(next);
                 }
             }

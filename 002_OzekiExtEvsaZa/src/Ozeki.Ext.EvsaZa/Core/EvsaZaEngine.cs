@@ -124,7 +124,9 @@ public sealed class EvsaZaEngine : IAsyncDisposable
 		session.TransferProgress+=progress=>TransferProgress?.Invoke(progress);
 		session.LatencyUpdated+=latency=>LatencyUpdated?.Invoke(latency);
 		session.Connected+=handshake=>Connected?.Invoke(handshake);
-		lock(_sync)_client=session;
+		ClientSession? previous;
+		lock(_sync){previous=_client;_client=session;}
+		if(previous is not null)await previous.DisposeAsync().ConfigureAwait(false);
 		if(session.Handshake is not null)Connected?.Invoke(session.Handshake);
 		if(Settings.EnableClipboard)session.StartClipboardSync();
 		await session.SetConfigAsync(new ConfigMessage
@@ -180,8 +182,9 @@ public sealed class EvsaZaEngine : IAsyncDisposable
 	{
 		Settings.MonitorIndex=monitorIndex;Settings.ImageQuality=quality;Settings.MaxFrameWidth=maxWidth;Settings.FramesPerSecond=fps;
 		Settings.EnableClipboard=clipboard;Settings.EnableAudio=audio;Settings.Save();
-		if(_client is null)return;
-		await _client.SetConfigAsync(new ConfigMessage{MonitorIndex=monitorIndex,Quality=quality,MaxWidth=maxWidth,Fps=fps,EnableClipboard=clipboard,EnableAudio=audio}).ConfigureAwait(false);
+		var client=_client;
+		if(client is null)return;
+		await client.SetConfigAsync(new ConfigMessage{MonitorIndex=monitorIndex,Quality=quality,MaxWidth=maxWidth,Fps=fps,EnableClipboard=clipboard,EnableAudio=audio}).ConfigureAwait(false);
 	}
 	public Task PingAsync()=> _client?.PingAsync()??Task.CompletedTask;
 	public void StartAudio()=> _client?.StartAudio();
@@ -200,9 +203,10 @@ public sealed class EvsaZaEngine : IAsyncDisposable
 		{
 			ThrowIfDisposed();
 			if(_relay is not null)return;
-			_relay=new RendezvousServer();
-			_relay.Log+=message=>Log?.Invoke(message);
-			_relay.Start(port,address);
+			var relay=new RendezvousServer();
+			relay.Log+=message=>Log?.Invoke(message);
+			relay.Start(port,address);
+			_relay=relay;
 			Core.Log.Info($"Embedded relay started on {address}:{_relay.Port}.");
 		}
 	}

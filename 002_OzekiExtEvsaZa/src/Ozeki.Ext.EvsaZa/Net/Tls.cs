@@ -1,16 +1,19 @@
+using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json;
 using Ozeki.Ext.EvsaZa.Core;
 
 namespace Ozeki.Ext.EvsaZa.Net;
 
 /// <summary>
 /// TLS on every EvsaZa connection. The server side uses one self-signed certificate kept at
-/// <see cref="AppPaths.CertificateFile"/>; clients accept it, since hosts are proven by their password
-/// and relays only forward encrypted bytes.
+/// <see cref="AppPaths.CertificateFile"/>. Clients trust it on first use: the first certificate a host
+/// (an address:port, or a host ID over a relay or UDP) shows is kept in known-hosts.json in the data
+/// folder, and a different one from the same host later is refused.
 /// </summary>
 public static class Tls
 {
@@ -18,9 +21,11 @@ public static class Tls
     private static X509Certificate2? _certificate;
 
     public static Task<SslStream> ConnectAsync(TcpClient client, string targetHost, CancellationToken ct)
-        => ConnectOverStreamAsync(client.GetStream(), targetHost, ct);
+        => ConnectOverStreamAsync(client.GetStream(), targetHost, ct,
+            targetHost + ":" + ((IPEndPoint)client.Client.RemoteEndPoint!).Port);
 
-    public static async Task<SslStream> ConnectOverStreamAsync(Stream stream, string targetHost, CancellationToken ct)
+    public static async Task<SslStream> ConnectOverStreamAsync(Stream stream, string targetHost, CancellationToken ct,
+        string? knownHost = null)
     {
         var ssl = new SslStream(stream, false);
         try
@@ -29,7 +34,7 @@ public static class Tls
             {
                 TargetHost = targetHost,
                 EnabledSslProtocols = SslProtocols.None,
-                RemoteCertificateValidationCallback = (_, _, _, _) => true
+                RemoteCertificateValidationCallback = (_, certificate, _, _) => IsKnownHost(knownHost ?? targetHost, certificate)
             }, ct).ConfigureAwait(false);
             return ssl;
         }
@@ -60,6 +65,30 @@ public static class Tls
         {
             await ssl.DisposeAsync().ConfigureAwait(false);
             throw;
+        }
+    }
+
+    /// <summary>Pins the first certificate seen from a host and accepts only that one from it later.</summary>
+    private static bool IsKnownHost(string host, X509Certificate? certificate)
+    {
+        if (certificate is null) return false;
+        var thumbprint = Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData()));
+        var file = Path.Combine(AppPaths.DataDirectory, "known-hosts.json");
+        lock (Sync)
+        {
+            var known = File.Exists(file)
+                ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file)) ?? new()
+                : new Dictionary<string, string>();
+            if (known.TryGetValue(host, out var pinned))
+            {
+                if (pinned == thumbprint) return true;
+                Log.Warn($"The TLS certificate of {host} is not the one it showed before; the connection is refused. " +
+                    $"If that host was set up anew, remove its entry from {file}.");
+                return false;
+            }
+            known[host] = thumbprint;
+            File.WriteAllText(file, JsonConvert.SerializeObject(known, Formatting.Indented));
+            return true;
         }
     }
 

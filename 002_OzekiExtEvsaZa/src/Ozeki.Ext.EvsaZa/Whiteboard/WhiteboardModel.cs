@@ -44,7 +44,10 @@ public sealed class WhiteboardModel
     }
 
     /// <summary>Serializes the whiteboard to JSON bytes.</summary>
-    public byte[] ToJson() => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_strokes));
+    public byte[] ToJson()
+    {
+        lock (_sync) return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_strokes));
+    }
 
     /// <summary>Deserializes whiteboard data and replaces current content.</summary>
     public void FromJson(byte[] json)
@@ -76,11 +79,13 @@ public sealed class WhiteboardModel
                     StartCap = System.Drawing.Drawing2D.LineCap.Round,
                     EndCap = System.Drawing.Drawing2D.LineCap.Round,
                 };
-                PointF[] points = stroke.Points.Select(p => new PointF(p.X * width, p.Y * height)).ToArray();
+                PointF[] points;
+                lock (_sync) points = stroke.Points.Select(p => new PointF(p.X * width, p.Y * height)).ToArray();
                 if (points.Length == 1)
                 {
                     // Single tap draws a dot so taps are visible.
-                    graphics.FillEllipse(new SolidBrush(strokeColor), points[0].X - stroke.Width / 2f, points[0].Y - stroke.Width / 2f, stroke.Width, stroke.Width);
+                    using SolidBrush brush = new SolidBrush(strokeColor);
+                    graphics.FillEllipse(brush, points[0].X - stroke.Width / 2f, points[0].Y - stroke.Width / 2f, stroke.Width, stroke.Width);
                 }
                 else
                 {
