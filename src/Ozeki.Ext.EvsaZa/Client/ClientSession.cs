@@ -109,7 +109,7 @@ public sealed class ClientSession : IAsyncDisposable
             Id = _settings.Id,
             Password = password,
             ClientName = _settings.DisplayName,
-            Version = "1.6.0",
+            Version = OzekiVersion.Text,
             TwoFactorCode = twoFactorCode,
             RequestAudio = _settings.EnableAudio,
             RequestClipboard = _settings.EnableClipboard

@@ -25,7 +25,7 @@ public static class RendezvousClient
         {
             Role = PeerRole.Host,
             Id = id,
-            Version = "1.6.0",
+            Version = OzekiVersion.Text,
             Platform = "Windows",
             DirectPort = directPort,
             LanAddress = lanAddress ?? string.Empty,
@@ -88,7 +88,7 @@ public static class RendezvousClient
         {
             Role = PeerRole.Viewer,
             TargetId = targetId,
-            Version = "1.6.0",
+            Version = OzekiVersion.Text,
             Platform = "Windows",
             RendezvousHost = rendezvousHost,
             RendezvousPort = rendezvousPort,
@@ -395,7 +395,7 @@ public sealed class RendezvousServer : IAsyncDisposable
                 Role = PeerRole.Host,
                 Id = hello.TargetId,
                 TargetId = hello.TargetId,
-                Version = "1.6.0",
+                Version = OzekiVersion.Text,
                 Web = hello.Web,
             }, ct).ConfigureAwait(false);
             await viewer.SendAsync(MessageType.Hello, new HelloMessage
@@ -403,7 +403,7 @@ public sealed class RendezvousServer : IAsyncDisposable
                 Role = PeerRole.Host,
                 Id = hello.TargetId,
                 TargetId = hello.TargetId,
-                Version = "1.6.0",
+                Version = OzekiVersion.Text,
                 Web = hello.Web,
             }, ct).ConfigureAwait(false);
             await BridgeAsync(host, viewer, ct).ConfigureAwait(false);

@@ -26,7 +26,7 @@ public sealed class HeadlessHostService : IAsyncDisposable
     {
         _engine = new EvsaZaEngine(settings);
         _engine.Log += msg => Log?.Invoke(msg);
-        _ipc = new IpcChannel("evsaza-host");
+        _ipc = new IpcChannel(IpcChannel.DefaultPipeName);
         _ipc.RequestReceived += HandleIpcAsync;
     }
 

@@ -75,7 +75,7 @@ public static class WindowsFirewall
                 return true;
             }
 
-            message = $"Could not open Windows Firewall for inbound TCP/UDP {port}: {(tcpComError + " " + udpComError).ToString().Trim()}";
+            message = $"Could not open Windows Firewall for inbound TCP/UDP {port}: {(tcpComError + " " + udpComError).Trim()}";
             Log.Warn(message);
             return false;
         }
@@ -273,17 +273,15 @@ public static class WindowsFirewall
     {
         string remote = allowAllRemoteAddresses ? "Any" : "LocalSubnet";
         string profiles = ProfileNames(ReadCurrentProfileMask());
-        const string tcpName = "EvsaZa Direct TCP";
-        const string udpName = "EvsaZa Direct UDP";
 
         string script =
             $"$ErrorActionPreference='Stop'; " +
-            $"Remove-NetFirewallRule -DisplayName '{tcpName}' -ErrorAction SilentlyContinue; " +
-            $"Remove-NetFirewallRule -DisplayName '{udpName}' -ErrorAction SilentlyContinue; " +
-            $"New-NetFirewallRule -DisplayName '{tcpName}' -Group 'EvsaZa' " +
+            $"Remove-NetFirewallRule -DisplayName '{DirectRuleName}' -ErrorAction SilentlyContinue; " +
+            $"Remove-NetFirewallRule -DisplayName '{DirectUdpRuleName}' -ErrorAction SilentlyContinue; " +
+            $"New-NetFirewallRule -DisplayName '{DirectRuleName}' -Group 'EvsaZa' " +
             $"-Direction Inbound -Action Allow -Protocol TCP -LocalPort {port} " +
             $"-RemoteAddress {remote} -Profile {profiles} -Enabled True; " +
-            $"New-NetFirewallRule -DisplayName '{udpName}' -Group 'EvsaZa' " +
+            $"New-NetFirewallRule -DisplayName '{DirectUdpRuleName}' -Group 'EvsaZa' " +
             $"-Direction Inbound -Action Allow -Protocol UDP -LocalPort {port} " +
             $"-RemoteAddress {remote} -Profile {profiles} -Enabled True";
 
