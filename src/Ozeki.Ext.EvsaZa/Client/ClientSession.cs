@@ -129,7 +129,7 @@ public sealed class ClientSession : IAsyncDisposable
         }
         else
         {
-            // Phase 1: one signaling exchange for UDP hole punching. Bind a local UDP endpoint
+            // One signaling exchange for UDP hole punching. Bind a local UDP endpoint
             // first, then report its public observed address; simultaneous probes punch outbound
             // mappings on both NATs without opening an inbound firewall rule.
             RendezvousResponseMessage? rendezvous = null;
@@ -268,18 +268,18 @@ public sealed class ClientSession : IAsyncDisposable
             // Fallback: use the relay supplied by the rendezvous server, otherwise the configured relay.
             if (peer is null)
             {
-                string udpHost = host;
-                int    udpPort = port;
+                string fallbackHost = host;
+                int fallbackPort = port;
                 bool usedRendezvousRelay = false;
 
                 if (rendezvous is not null
                     && !string.IsNullOrWhiteSpace(rendezvous.RelayAddress)
                     && RendezvousClient.TryParseEndpoint(rendezvous.RelayAddress, out var rHost, out var rPort))
                 {
-                    udpHost = rHost;
-                    udpPort = rPort;
+                    fallbackHost = rHost;
+                    fallbackPort = rPort;
                     usedRendezvousRelay = true;
-                    Report($"Using rendezvous-provided relay fallback {udpHost}:{udpPort}.");
+                    Report($"Using rendezvous-provided relay fallback {fallbackHost}:{fallbackPort}.");
                 }
                 else if (rendezvous is not null && !string.IsNullOrWhiteSpace(rendezvous.Error))
                 {
@@ -289,18 +289,18 @@ public sealed class ClientSession : IAsyncDisposable
                 if (!_settings.AllowRelayFallback)
                     throw new IOException("No direct connection could be established and relay fallback is disabled.");
 
-                TraceOut(udpHost, $"relay connect :{udpPort} host={TargetId}");
+                TraceOut(fallbackHost, $"relay connect :{fallbackPort} host={TargetId}");
                 using var relayTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 relayTimeout.CancelAfter(TimeSpan.FromSeconds(15));
-                var relay = await RelayClient.ConnectViewerAsync(udpHost, udpPort, TargetId, relayTimeout.Token).ConfigureAwait(false);
+                var relay = await RelayClient.ConnectViewerAsync(fallbackHost, fallbackPort, TargetId, relayTimeout.Token).ConfigureAwait(false);
                 try
                 {
-                    TraceIn(udpHost, $"relay paired via {relay.RemoteEndPoint}");
-                    TraceOut(udpHost, "TLS host=" + TargetId + " through relay");
+                    TraceIn(fallbackHost, $"relay paired via {relay.RemoteEndPoint}");
+                    TraceOut(fallbackHost, "TLS host=" + TargetId + " through relay");
                     var stream = await Tls.ConnectOverStreamAsync(relay.Stream, TargetId, relayTimeout.Token).ConfigureAwait(false);
                     peer = new PeerConnection(stream);
                     _transport = relay;
-                    TraceIn(udpHost, $"TLS established; relay forwards encrypted bytes only");
+                    TraceIn(fallbackHost, $"TLS established; relay forwards encrypted bytes only");
                 }
                 catch
                 {
@@ -337,7 +337,6 @@ public sealed class ClientSession : IAsyncDisposable
         Report($"Connected to {response.HostName} ({response.Platform}, EvsaZa {response.Version}).");
         Connected?.Invoke(response);
         _readLoop = Task.Run(() => ReadLoopAsync(_cts.Token), _cts.Token);
-        await Task.CompletedTask;
     }
 
     private async Task ReadLoopAsync(CancellationToken ct)
@@ -516,8 +515,7 @@ public sealed class ClientSession : IAsyncDisposable
 
     private async Task<RendezvousResponseMessage?> QueryRendezvousAsync(string targetId, CancellationToken ct, string udpProbeToken)
     {
-        var rendezvousHost = _settings.RendezvousHost;
-        TraceOut(rendezvousHost, $"rendezvous :{_settings.RendezvousPort} host={targetId} " +
+        TraceOut(_settings.RendezvousHost, $"rendezvous :{_settings.RendezvousPort} host={targetId} " +
             $"udpToken={(string.IsNullOrEmpty(udpProbeToken) ? "none" : udpProbeToken)}");
         var response = await RendezvousClient.QueryAsync(
             _settings.RendezvousHost,
