@@ -18,7 +18,7 @@ public partial class StartupWindow : Window
     private bool _disposing;
     private bool _passwordVisible;
     private bool _syncingRelay;
-    private int _formattingRemoteId;
+    private bool _formattingRemoteId;
 
     private string RemotePassword => _passwordVisible
         ? RemotePasswordVisibleBox.Text
@@ -254,12 +254,12 @@ public partial class StartupWindow : Window
 
     private void RemoteIdCombo_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (_formattingRemoteId == 1)
+        if (_formattingRemoteId)
             return;
         if (e.OriginalSource is not TextBox box)
             return;
 
-        _formattingRemoteId = 1;
+        _formattingRemoteId = true;
         try
         {
             string formatted = RemoteIdText.Format(box.Text);
@@ -271,7 +271,7 @@ public partial class StartupWindow : Window
         }
         finally
         {
-            _formattingRemoteId = 0;
+            _formattingRemoteId = false;
         }
     }
 
@@ -280,14 +280,14 @@ public partial class StartupWindow : Window
         if (RemoteIdCombo.SelectedItem is not RemoteIdEntry entry)
             return;
 
-        _formattingRemoteId = 1;
+        _formattingRemoteId = true;
         try
         {
             RemoteIdCombo.Text = entry.Display;
         }
         finally
         {
-            _formattingRemoteId = 0;
+            _formattingRemoteId = false;
         }
 
         if (!string.IsNullOrEmpty(entry.Password))
