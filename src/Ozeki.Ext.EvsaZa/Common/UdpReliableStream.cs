@@ -125,7 +125,7 @@ namespace Ozeki.Ext.EvsaZa.Common
                         if (_isClient && !_established) { _established = true; _sendSeq = 1; SendAck(); }
                         break;
                     case UdpPacketKind.Data:
-                        HaveData(seq, payload);
+                        ReceiveData(seq, payload);
                         SendAck();
                         break;
                     case UdpPacketKind.Ack:
@@ -138,7 +138,7 @@ namespace Ozeki.Ext.EvsaZa.Common
             }
         }
 
-        private void HaveData(uint seq, ReadOnlySpan<byte> payload)
+        private void ReceiveData(uint seq, ReadOnlySpan<byte> payload)
         {
             if (seq < _recvNext) return;
             if (_queuedBytes + payload.Length > MaxQueuedBytes) return;

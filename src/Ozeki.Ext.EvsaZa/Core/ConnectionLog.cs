@@ -46,7 +46,7 @@ public static class ConnectionLog
     /// </summary>
     public static void Login(string clientName, string clientVersion, string viewerLabel, bool ok, string? error)
     {
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         builder.AppendLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {(ok ? "LOGIN OK" : "LOGIN REJECTED")}");
         builder.AppendLine($"  Viewer label:   {FormatValue(viewerLabel)}");
         builder.AppendLine($"  Client name:    {FormatValue(clientName)}");
@@ -70,7 +70,7 @@ public static class ConnectionLog
             ? "TRANSFER START"
             : string.IsNullOrWhiteSpace(progress.Error) ? "TRANSFER COMPLETE" : "TRANSFER FAILED";
 
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         builder.AppendLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {eventName}");
         builder.AppendLine($"  Viewer:         {FormatValue(session.ViewerName)} ({FormatValue(session.ViewerId)})");
         builder.AppendLine($"  Direction:      {FormatValue(progress.Direction)}");
@@ -95,7 +95,7 @@ public static class ConnectionLog
         string commandPreview,
         ShellResponseMessage? result = null)
     {
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         builder.AppendLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} SHELL {phase.ToUpperInvariant()}");
         builder.AppendLine($"  Viewer:         {FormatValue(session.ViewerName)} ({FormatValue(session.ViewerId)})");
         builder.AppendLine($"  Shell:          {FormatValue(shell)}");
@@ -128,7 +128,7 @@ public static class ConnectionLog
     private static void Append(HostSession session, string eventName)
     {
         var now = DateTime.Now;
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         builder.AppendLine($"{now:yyyy-MM-dd HH:mm:ss} {eventName}");
         builder.AppendLine($"  Viewer ID:      {FormatValue(session.ViewerId)}");
         builder.AppendLine($"  Client name:    {FormatValue(session.ViewerName)}");
