@@ -1,5 +1,3 @@
-using System.Drawing;
-
 namespace Ozeki.Ext.EvsaZa.Whiteboard;
 
 public sealed class WhiteboardPoint
