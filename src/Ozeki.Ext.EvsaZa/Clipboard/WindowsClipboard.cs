@@ -22,7 +22,7 @@ namespace Ozeki.Ext.EvsaZa.Clipboard
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)] private static extern uint DragQueryFile(IntPtr hDrop, uint fileIndex, IntPtr fileName, uint cb);
         private const uint CfUnicodeText = 13;
         private const uint CfHDrop = 15;
-        private const uint GmemMoveable = 0x0042;
+        private const uint Ghnd = 0x0042;
 
         public static string? GetText()
         {
@@ -77,7 +77,7 @@ namespace Ozeki.Ext.EvsaZa.Clipboard
             {
                 if (!EmptyClipboard()) return false;
                 var bytes = System.Text.Encoding.Unicode.GetBytes(text + '\0');
-                var handle = GlobalAlloc(GmemMoveable, (nuint)bytes.Length);
+                var handle = GlobalAlloc(Ghnd, (nuint)bytes.Length);
                 if (handle == IntPtr.Zero) return false;
                 var pointer = GlobalLock(handle);
                 if (pointer == IntPtr.Zero) { GlobalFree(handle); return false; }

@@ -61,7 +61,7 @@ namespace Ozeki.Ext.EvsaZa.Common
         public static UdpReliableStream CreateClient(ulong sessionId, IPEndPoint remote, Action<byte[]> send)
         {
             var stream = new UdpReliableStream(sessionId, remote, send, true);
-            stream.StartLoops();
+            stream.StartRetransmitLoop();
             stream.SendSyn();
             return stream;
         }
@@ -69,7 +69,7 @@ namespace Ozeki.Ext.EvsaZa.Common
         public static UdpReliableStream CreateServer(ulong sessionId, IPEndPoint remote, Action<byte[]> send)
         {
             var stream = new UdpReliableStream(sessionId, remote, send, false);
-            stream.StartLoops();
+            stream.StartRetransmitLoop();
             lock (stream._sync) { stream._established = true; stream.SendControl(UdpPacketKind.SynAck); }
             return stream;
         }
@@ -315,7 +315,7 @@ namespace Ozeki.Ext.EvsaZa.Common
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
 
-        private void StartLoops()
+        private void StartRetransmitLoop()
         {
             _retransmitLoop = Task.Run(RetransmitLoopAsync);
         }

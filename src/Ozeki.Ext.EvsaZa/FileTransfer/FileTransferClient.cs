@@ -65,7 +65,7 @@ public sealed class FileTransferClient : IAsyncDisposable
             Directory.CreateDirectory(parent);
         }
         var stream = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.Read,
-            65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
+            FileTransferServer.ChunkSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
         var state = new DownloadState(stream, target, 0);
         _downloads[id] = state;
         try
@@ -131,8 +131,8 @@ public sealed class FileTransferClient : IAsyncDisposable
         try
         {
             await using var stream = new FileStream(localPath, FileMode.Open, FileAccess.Read,
-                FileShare.ReadWrite, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            var buffer = new byte[65536];
+                FileShare.ReadWrite, FileTransferServer.ChunkSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
+            var buffer = new byte[FileTransferServer.ChunkSize];
             long offset = 0;
             long lastReported = 0;
             while (offset < info.Length)

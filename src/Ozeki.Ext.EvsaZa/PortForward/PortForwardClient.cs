@@ -114,7 +114,7 @@ public sealed class PortForwardClient : IAsyncDisposable
         }
     }
 
-        /// <summary>Stops every listener and closes every local connection.</summary>
+    /// <summary>Stops every listener and closes every local connection.</summary>
     public ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return ValueTask.CompletedTask;
