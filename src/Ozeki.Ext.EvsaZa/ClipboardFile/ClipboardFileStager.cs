@@ -5,6 +5,8 @@ namespace Ozeki.Ext.EvsaZa.ClipboardFile;
 
 public static class ClipboardFileStager
 {
+    private const string ManifestFileName = "manifest.json";
+
     public static ClipboardFileManifest Stage(IEnumerable<string> paths, string? stagingRoot = null)
     {
         var root = stagingRoot ?? Path.Combine(AppPaths.DataDirectory, "clipboard-stage", Guid.NewGuid().ToString("N"));
@@ -35,7 +37,7 @@ public static class ClipboardFileStager
                 Log.Warn($"Clipboard file staging failed for {source}: {ex.Message}");
             }
         }
-        File.WriteAllText(Path.Combine(root, "manifest.json"), JsonConvert.SerializeObject(manifest, Formatting.Indented));
+        File.WriteAllText(Path.Combine(root, ManifestFileName), JsonConvert.SerializeObject(manifest, Formatting.Indented));
         Log.Info($"Staged {manifest.Items.Count} clipboard file item(s) in {root}.");
         return manifest;
     }
@@ -49,8 +51,8 @@ public static class ClipboardFileStager
     private static string UniqueTarget(string root, string name)
     {
         var candidate = Path.Combine(root, name);
-        // The manifest itself is written under manifest.json.
-        if (!string.Equals(name, "manifest.json", StringComparison.OrdinalIgnoreCase) && !File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
+        // That name is kept for the manifest itself.
+        if (!string.Equals(name, ManifestFileName, StringComparison.OrdinalIgnoreCase) && !File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
         var stem = Path.GetFileNameWithoutExtension(name);
         var extension = Path.GetExtension(name);
         for (var i = 1; i < 1000; i++)

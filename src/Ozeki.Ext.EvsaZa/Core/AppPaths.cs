@@ -94,6 +94,11 @@ public static class AppPaths
     public static string CertificateFile => Path.Combine(DataDirectory, "evsaza.pfx");
 
     /// <summary>
+    /// Gets the store of host certificates pinned on first use.
+    /// </summary>
+    public static string KnownHostsFile => Path.Combine(DataDirectory, "known-hosts.json");
+
+    /// <summary>
     /// Gets the recordings folder, creating it if needed.
     /// </summary>
     public static string RecordingsDirectory

@@ -73,7 +73,7 @@ public static class Tls
     {
         if (certificate is null) return false;
         var thumbprint = Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData()));
-        var file = Path.Combine(AppPaths.DataDirectory, "known-hosts.json");
+        var file = AppPaths.KnownHostsFile;
         lock (Sync)
         {
             var known = File.Exists(file)
